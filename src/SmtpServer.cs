@@ -1,0 +1,41 @@
+using System.Net.Sockets;
+
+public class SmtpServer : TcpServer
+{
+	// server config
+	private readonly SmtpProperties prop;
+
+	// event for receiving clients
+	public delegate void ReceivingHandler(SmtpReceiving recv);
+	private ReceivingHandler smtpReceivedEvent;
+	public event ReceivingHandler smtpReceived
+	{
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		add
+		{
+			smtpReceivedEvent += value;
+		}
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+		remove
+		{
+			smtpReceivedEvent -= value;
+		}
+	}
+
+	// create instance
+	public SmtpServer(SmtpProperties prop, int poolSize, int maxConn):base(prop.port, poolSize, maxConn, null)
+	{
+		this.prop = prop;
+		this.connhandler = new ConnectionHandler(this.HandleConnection);
+	}
+
+	// handling mail
+	private void HandleConnection(TcpClient client)
+	{
+		SmtpReceiving recv = new SmtpReceiving(client, prop);
+
+		// event for receiving mail
+		if (smtpReceivedEvent != null)
+			smtpReceivedEvent(recv);
+	}
+}
