@@ -55,8 +55,9 @@ public class SmtpProxy
 	}
 
 	private void OnSmtpReceived(SmtpReceiving recv)
-	{		 		
-		queue.Enqueue(recv);		
+	{
+		if (recv.IsValid)
+			queue.Enqueue(recv);
 	}
 
 	private static void DisplayHelp()

@@ -249,13 +249,22 @@ public class SmtpReceiving
 		writer.Flush();
 	}
 
+	// read a line, a closed connection ends the session
+	private string readLine()
+	{
+		string line = reader.ReadLine();
+		if (line == null)
+			throw new IOException("Connection closed.");
+		return line;
+	}
+
 	// handling quit
 	private bool processQuit()
 	{
 		bool ret = true;
 
 		// get and answer quit
-		while (!reader.ReadLine().ToUpper().Equals("QUIT"))
+		while (!readLine().ToUpper().Equals("QUIT"))
 		{
 			ret = false;
 			sendMessage(badsequence);
@@ -271,7 +280,7 @@ public class SmtpReceiving
 	private bool processEhlo()
 	{
 		// first read, will time out on fail
-		ehlo = reader.ReadLine();
+		ehlo = readLine();
 
 		// check
 		if (!ehlo.ToUpper().StartsWith("EHLO "))
@@ -279,7 +288,7 @@ public class SmtpReceiving
 			sendMessage(cmdnotrecognized);
 
 			// second read, will exit at timeout
-			this.ehlo = reader.ReadLine();
+			this.ehlo = readLine();
 			if (!ehlo.ToUpper().StartsWith("EHLO "))
 			{
 				sendMessage("554", "wrong EHLO message");
@@ -297,7 +306,7 @@ public class SmtpReceiving
 	// handling mailfrom
 	private bool processMailFrom()
 	{
-		this.mailfrom = reader.ReadLine();
+		this.mailfrom = readLine();
 
 		// check
 		if (!mailfrom.ToUpper().StartsWith("MAIL FROM:"))
@@ -316,7 +325,7 @@ public class SmtpReceiving
 		// handling rcpto
 	private bool processRcpto()
 	{
-		this.rcpto = reader.ReadLine();
+		this.rcpto = readLine();
 
 		// check
 		if (!rcpto.ToUpper().StartsWith("RCPT TO:"))
@@ -346,7 +355,7 @@ public class SmtpReceiving
 		}
 
 		// answer data
-		sendMessage("350");
+		sendMessage("354");
 
 		// read data until .<CR><LF> is send
 		while (!data.EndsWith("\r\n.\r\n"))

@@ -62,6 +62,8 @@ public class SmtpSending
 	private bool CheckAnswer(StreamReader reader, StreamWriter writer, string begins)
 	{
 		string rlf = reader.ReadLine();
+		while (rlf.Length > 3 && rlf[3] == '-')
+			rlf = reader.ReadLine();
 		if (!rlf.StartsWith(begins))
 		{
 			SendMessage(writer, "QUIT");
@@ -116,7 +118,7 @@ public class SmtpSending
 	private bool ProcessData(StreamReader reader, StreamWriter writer)
 	{
 		SendMessage(writer, "DATA");
-		if (!CheckAnswer(reader, writer, "350"))
+		if (!CheckAnswer(reader, writer, "354"))
 			return false;
 		SendMessage(writer, data + "\r\n.");
 		return CheckAnswer(reader, writer, "250");
