@@ -83,44 +83,26 @@ public class SmtpProxyTests
 		}
 	}
 
-	[Fact]
-	public void ForwardsToTheRelay()
+	// to the forward host, or else to the recipient's own host
+	[Theory]
+	[InlineData("127.0.0.1", "b@y.org")]
+	[InlineData(null, "someone@localhost")]
+	public void ForwardsTheMail(string forwardhost, string recipient)
 	{
 		BlockingCollection<SmtpReceiving> mails = new BlockingCollection<SmtpReceiving>();
 		SmtpServer relay = StartRelay(mails);
 		int port = FreePort();
-		SmtpProxy proxy = StartProxy(new SmtpProxyProperties("proxy.test") { forwardhost = "127.0.0.1", forwardport = relay.port }, port, 2);
+		SmtpProxy proxy = StartProxy(new SmtpProxyProperties("proxy.test") { forwardhost = forwardhost, forwardport = relay.port }, port, 2);
 		try
 		{
-			Assert.True(new SmtpSending("me", "a@x.org", "SIZE=5", "b@y.org", "NOTIFY=NEVER", "Hello\r\nWorld").Send("127.0.0.1", port));
+			Assert.True(new SmtpSending("me", "a@x.org", "SIZE=5", recipient, "NOTIFY=NEVER", "Hello\r\nWorld").Send("127.0.0.1", port));
 			SmtpReceiving recv = Take(mails);
 			Assert.Equal("proxy.test", recv.EhloHost);
 			Assert.Equal("a@x.org", recv.MailFromReversePath);
 			Assert.Equal("SIZE=5", recv.MailFromParameters);
-			Assert.Equal("b@y.org", recv.RcpToForwardPath);
+			Assert.Equal(recipient, recv.RcpToForwardPath);
 			Assert.Equal("NOTIFY=NEVER", recv.RcpToParameters);
 			Assert.Equal("Hello\r\nWorld", recv.Data);
-		}
-		finally
-		{
-			proxy.Stop();
-			relay.Stop();
-		}
-	}
-
-	[Fact]
-	public void ForwardsToTheRecipientsHost()
-	{
-		BlockingCollection<SmtpReceiving> mails = new BlockingCollection<SmtpReceiving>();
-		SmtpServer relay = StartRelay(mails);
-		int port = FreePort();
-		SmtpProxy proxy = StartProxy(new SmtpProxyProperties("localhost") { forwardport = relay.port }, port, 2);
-		try
-		{
-			Assert.True(new SmtpSending("me", "a@x.org", "someone@localhost", "Hello").Send("127.0.0.1", port));
-			SmtpReceiving recv = Take(mails);
-			Assert.Equal("someone@localhost", recv.RcpToForwardPath);
-			Assert.Equal("Hello", recv.Data);
 		}
 		finally
 		{
