@@ -196,10 +196,17 @@ class SenderWorker
 
 				try
 				{
+					bool sent;
 					if (prop.forwardhost != null)
-						sender.Send(prop.forwardhost, prop.forwardport);
+						sent = sender.Send(prop.forwardhost, prop.forwardport);
 					else
-						sender.Send(recv.RcpToForwardHost, prop.forwardport);
+						sent = sender.Send(recv.RcpToForwardHost, prop.forwardport);
+					if (!sent)
+						Console.WriteLine("Error when sending mail.");
+				}
+				catch (ArgumentNullException)
+				{
+					Console.WriteLine("Error when sending mail.");
 				}
 				catch (SocketException)
 				{

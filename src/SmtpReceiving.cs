@@ -32,6 +32,7 @@ public class SmtpReceiving
 
 		// create read/write channel
 		NetworkStream stream = client.GetStream();
+		stream.ReadTimeout = 300000; // 5 minutes, the server timeout of RFC 5321
 		this.writer = new StreamWriter(stream);
 		this.reader = new StreamReader(stream);
 
@@ -349,7 +350,7 @@ public class SmtpReceiving
 		// check
 		if (!data.ToUpper().StartsWith("DATA"))
 		{
-			sendMessage("missing start sequence 'DATA <CR><LF>'");
+			sendMessage("503", "missing start sequence 'DATA <CR><LF>'");
 			processQuit();
 			return false;
 		}

@@ -30,25 +30,28 @@ public class SmtpSending
 	// go
 	public bool Send(string host, int port)
 	{
-		// create TCP-Connection to host on port
-		TcpClient client = new TcpClient(host, port);
-		Stream stream = client.GetStream();
-		StreamReader reader = new StreamReader(stream);
-		StreamWriter writer = new StreamWriter(stream);
+		// create TCP-Connection to host on port, closed when done
+		using (TcpClient client = new TcpClient(host, port))
+		{
+			Stream stream = client.GetStream();
+			StreamReader reader = new StreamReader(stream);
+			StreamWriter writer = new StreamWriter(stream);
 
-		// read 220
-		reader.ReadLine();
+			// read 220
+			if (!CheckAnswer(reader, writer, "220"))
+				return false;
 
-		// procress ehlo, mailfrom, rcpto, data
-		if (!ProcessEhlo(reader, writer))
-			return false;
-		if (!ProcessMailFrom(reader, writer))
-			return false;
-		if (!ProcessRcpTo(reader, writer))
-			return false;
-		if (!ProcessData(reader, writer))
-			return false;
-		return ProcessQuit(reader, writer);
+			// procress ehlo, mailfrom, rcpto, data
+			if (!ProcessEhlo(reader, writer))
+				return false;
+			if (!ProcessMailFrom(reader, writer))
+				return false;
+			if (!ProcessRcpTo(reader, writer))
+				return false;
+			if (!ProcessData(reader, writer))
+				return false;
+			return ProcessQuit(reader, writer);
+		}
 	}
 
 	// send message
@@ -62,8 +65,10 @@ public class SmtpSending
 	private bool CheckAnswer(StreamReader reader, StreamWriter writer, string begins)
 	{
 		string rlf = reader.ReadLine();
-		while (rlf.Length > 3 && rlf[3] == '-')
+		while (rlf != null && rlf.Length > 3 && rlf[3] == '-')
 			rlf = reader.ReadLine();
+		if (rlf == null)
+			throw new IOException("Connection closed.");
 		if (!rlf.StartsWith(begins))
 		{
 			SendMessage(writer, "QUIT");

@@ -53,12 +53,12 @@ public class TcpServer
 		// stop workers
 		acceptWorker.Stop();
 
-		// stop accept thread
+		// stop accept thread, stopping the listener ends a blocked accept
 		acceptThread.Abort();
+		listener.Stop();
 		acceptThread.Join();
 
 		// clear
-		listener.Stop();
 		listener = null;
 		acceptThread = null;
 		acceptWorker = null;
@@ -155,10 +155,11 @@ class HandleWorker
 		{
 			try
 			{
-				TcpClient client = (TcpClient)queue.Dequeue();
-				if (connhandler != null)
-					connhandler(client);
-				client.Close();
+				using (TcpClient client = (TcpClient)queue.Dequeue())
+				{
+					if (connhandler != null)
+						connhandler(client);
+				}
 			}
 			catch (IOException)
 			{

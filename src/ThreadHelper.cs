@@ -44,6 +44,7 @@ public class Semaphore
 
 			// wait
 			wait.WaitOne();
+			wait.Close();
 		}
 		else
 			mut.ReleaseMutex();
@@ -74,7 +75,7 @@ public class CPQueue
 	private Semaphore filling;
 	private Semaphore empty;
 
-	private Queue queue = new Queue();
+	private Queue queue = Queue.Synchronized(new Queue());
 
 	public CPQueue(int size)
 	{

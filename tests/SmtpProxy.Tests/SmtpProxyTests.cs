@@ -164,6 +164,27 @@ public class SmtpProxyTests
 		}
 	}
 
+	// one sender: a mail with no host to send to, that stopped it, shows at the good mail
+	[Fact]
+	public void MailWithNoHostToSendToDoesNotStopTheProxy()
+	{
+		BlockingCollection<SmtpReceiving> mails = new BlockingCollection<SmtpReceiving>();
+		SmtpServer relay = StartRelay(mails);
+		int port = FreePort();
+		SmtpProxy proxy = StartProxy(new SmtpProxyProperties("localhost") { forwardport = relay.port }, port, 1);
+		try
+		{
+			Assert.True(new SmtpSending("me", "a@x.org", "postmaster", "Hello").Send("127.0.0.1", port));
+			Assert.True(new SmtpSending("me", "c@x.org", "b@localhost", "Hello").Send("127.0.0.1", port));
+			Assert.Equal("c@x.org", Take(mails).MailFromReversePath);
+		}
+		finally
+		{
+			proxy.Stop();
+			relay.Stop();
+		}
+	}
+
 	[Theory]
 	[InlineData(false, "EHLO x|MAIL FROM:<a@x.org>|RCPT TO:<b@y.org>|DATA|Hi\r\n.|QUIT", "220 250 250 250 354 250 221")]
 	[InlineData(false, "HELO x|HELO x|QUIT", "220 500 554 221")]
@@ -194,7 +215,7 @@ public class SmtpProxyTests
 			{
 				StreamReader reader = new StreamReader(client.GetStream());
 				StreamWriter writer = new StreamWriter(client.GetStream()) { NewLine = "\r\n", AutoFlush = true };
-				writer.WriteLine("220 peer");
+				writer.WriteLine("220-peer\r\n220 ready");
 				reader.ReadLine();
 				writer.WriteLine("250-peer\r\n250-SIZE 1000\r\n250 HELP");
 				string lines = "";
@@ -208,6 +229,8 @@ public class SmtpProxyTests
 				writer.WriteLine("250 OK");
 				reader.ReadLine();
 				writer.WriteLine("221 bye");
+				// waits for the sender to hang up
+				reader.ReadLine();
 				return lines;
 			}
 		});
@@ -216,6 +239,22 @@ public class SmtpProxyTests
 			Assert.True(new SmtpSending("me", "a@x.org", "b@y.org", "Hi\r\nthere").Send("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port));
 			Assert.True(received.Wait(10000));
 			Assert.Equal("MAIL FROM:<a@x.org>|RCPT TO:<b@y.org>|DATA|Hi|there|", received.Result);
+		}
+		finally
+		{
+			peer.Stop();
+		}
+	}
+
+	[Fact]
+	public void SendingFailsWhenTheNextHopHangsUp()
+	{
+		TcpListener peer = new TcpListener(IPAddress.Loopback, 0);
+		peer.Start();
+		Task.Run(() => peer.AcceptTcpClient().Close());
+		try
+		{
+			Assert.Throws<IOException>(() => new SmtpSending("me", "a@x.org", "b@y.org", "Hi").Send("127.0.0.1", ((IPEndPoint)peer.LocalEndpoint).Port));
 		}
 		finally
 		{
@@ -234,5 +273,24 @@ public class SmtpProxyTests
 		Assert.Equal("a", queue.Dequeue());
 		Assert.True(added.WaitOne(10000));
 		Assert.Equal("b", queue.Dequeue());
+	}
+
+	// several producers and consumers at once: each item comes out once
+	[Fact]
+	public void QueueHandsOnEachItemOnceUnderConcurrentUse()
+	{
+		CPQueue queue = new CPQueue(8);
+		ConcurrentBag<int> taken = new ConcurrentBag<int>();
+		Task[] tasks = Enumerable.Range(0, 4).Select(p => Task.Factory.StartNew(() =>
+		{
+			for (int i = 0; i < 20000; i++)
+				queue.Enqueue(p * 20000 + i);
+		}, TaskCreationOptions.LongRunning)).Concat(Enumerable.Range(0, 4).Select(c => Task.Factory.StartNew(() =>
+		{
+			for (int i = 0; i < 20000; i++)
+				taken.Add((int)queue.Dequeue());
+		}, TaskCreationOptions.LongRunning))).ToArray();
+		Assert.True(Task.WaitAll(tasks, 20000), "items were lost");
+		Assert.Equal(Enumerable.Range(0, 80000), taken.OrderBy(i => i));
 	}
 }
