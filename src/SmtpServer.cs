@@ -7,20 +7,7 @@ public class SmtpServer : TcpServer
 
 	// event for receiving clients
 	public delegate void ReceivingHandler(SmtpReceiving recv);
-	private ReceivingHandler smtpReceivedEvent;
-	public event ReceivingHandler smtpReceived
-	{
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		add
-		{
-			smtpReceivedEvent += value;
-		}
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		remove
-		{
-			smtpReceivedEvent -= value;
-		}
-	}
+	public event ReceivingHandler smtpReceived;
 
 	// create instance
 	public SmtpServer(SmtpProperties prop, int poolSize, int maxConn):base(prop.port, poolSize, maxConn, null)
@@ -35,7 +22,7 @@ public class SmtpServer : TcpServer
 		SmtpReceiving recv = new SmtpReceiving(client, prop);
 
 		// event for receiving mail
-		if (smtpReceivedEvent != null)
-			smtpReceivedEvent(recv);
+		if (smtpReceived != null)
+			smtpReceived(recv);
 	}
 }
